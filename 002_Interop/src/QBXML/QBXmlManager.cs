@@ -21,8 +21,9 @@ namespace QBXML
         private Interop.QBXMLRP2.RequestProcessor2 rp;
 
         /// <summary>
-        /// Static and never assigned here, so every envelope carries this same version text in its
-        /// qbxml processing instruction, and it is shared by all instances.
+        /// Set by connectToQB to the highest qbXML version that the request processor reports for
+        /// the session; every envelope carries it in its qbxml processing instruction. Static, so it
+        /// is shared by all instances.
         /// </summary>
         static string maxVersion = "";
 
@@ -35,6 +36,32 @@ namespace QBXML
         public QBXmlManager(Interop.QBXMLRP2.RequestProcessor2 reqProc)
         {
             rp = reqProc;
+        }
+
+        /// <summary>
+        /// Opens the connection, begins a session on companyFile in mode and keeps its ticket, then
+        /// sets maxVersion to the highest version reported for the session. The error is only
+        /// traced, and false returned.
+        /// </summary>
+        public bool connectToQB(string appID, string appName)
+        {
+            try
+            {
+                rp.OpenConnection(appID, appName);
+                ticket = rp.BeginSession(companyFile, mode);
+                Version highest = new Version(0, 0);
+                foreach (string version in rp.QBXMLVersionsForSession(ticket))
+                {
+                    if (new Version(version) > highest) highest = new Version(version);
+                }
+                maxVersion = highest.ToString();
+                return true;
+            }
+            catch (Exception e)
+            {
+                Trace.TraceError(e.Message);
+                return false;
+            }
         }
 
         /// <summary>
