@@ -760,6 +760,9 @@ namespace QBXML
                         bSuccess = nav.MoveToNext();
                         break;
                 }
+                // After the last line of an address or currency block, go on after the block.
+                if (!bSuccess && nav.MoveToParent() && (nav.LocalName == "BillAddress" || nav.LocalName == "ShipAddress" || nav.LocalName == "CurrencyRef"))
+                    bSuccess = nav.MoveToNext();
             }
             return purchaseOrders;
         }
