@@ -59,7 +59,7 @@ namespace QBAutoNumber.Installer.CustomActions
 				const AccessControlType acType = AccessControlType.Allow;
 
 				var sid = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
-				const FileSystemRights rights = FileSystemRights.FullControl;
+				const FileSystemRights rights = FileSystemRights.ReadAndExecute;
 				var rule = new FileSystemAccessRule(sid, rights, inherits, propagates, acType);
 
 				if (!String.IsNullOrEmpty(dirPath) && Directory.Exists(dirPath))
@@ -120,8 +120,10 @@ namespace QBAutoNumber.Installer.CustomActions
 				p.StartInfo.UseShellExecute = false;
 				p.StartInfo.Arguments = args;
 				p.Start ();
+				p.StandardOutput.ReadToEnd ();
 				p.WaitForExit ();
 				var result = p.ExitCode;
+				p.Dispose ();
 				if (result != 0)
 				{
 					MessageBox.Show("Setup returned: 0x" + result.ToString("X8"), "QBAutoNumber", MessageBoxButtons.OK, MessageBoxIcon.Error, 
@@ -149,8 +151,10 @@ namespace QBAutoNumber.Installer.CustomActions
 				p.StartInfo.UseShellExecute = false;
 				p.StartInfo.Arguments = args;
 				p.Start ();
+				p.StandardOutput.ReadToEnd ();
 				p.WaitForExit ();
 				var result = p.ExitCode;
+				p.Dispose ();
 				if (result != 0)
 				{
 					MessageBox.Show("QBAutoNumber registration returned: 0x" + result.ToString("X8") + "\nQB Auto Number may have already been installed.", "QBAutoNumber", 
