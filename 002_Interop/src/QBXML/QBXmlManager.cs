@@ -203,9 +203,9 @@ namespace QBXML
             customerModObject.AppendChild(editSequence);
             editSequence.InnerText = EditSeq;
 
-            XmlElement sageFullName = inputXMLDoc.CreateElement("Name");
-            customerModObject.AppendChild(sageFullName);
-            sageFullName.InnerText = newCustName;
+            XmlElement name = inputXMLDoc.CreateElement("Name");
+            customerModObject.AppendChild(name);
+            name.InnerText = newCustName;
 
             strXML = inputXMLDoc.OuterXml;
             LogXml("CustomerMod_" + ListID + "_" + newCustName + ".xml", strXML);
@@ -247,9 +247,9 @@ namespace QBXML
             XmlElement listObjectRef = inputXMLDoc.CreateElement("ListObjRef");
             dataExtModObject.AppendChild(listObjectRef);
 
-            XmlElement editSequence = inputXMLDoc.CreateElement("ListID");
-            listObjectRef.AppendChild(editSequence);
-            editSequence.InnerText = ListID;
+            XmlElement listID = inputXMLDoc.CreateElement("ListID");
+            listObjectRef.AppendChild(listID);
+            listID.InnerText = ListID;
 
             XmlElement dataExtValue = inputXMLDoc.CreateElement("DataExtValue");
             dataExtModObject.AppendChild(dataExtValue);
