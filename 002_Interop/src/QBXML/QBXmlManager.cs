@@ -527,9 +527,9 @@ namespace QBXML
                 // leading comment or whitespace node moves the path, and a wrong node makes an
                 // exception that ends in a null return.
                 XmlNode statusInfo = tempdoc.FirstChild.NextSibling.FirstChild.FirstChild;
-                XmlAttribute responseStatusCode = statusInfo.Attributes["statusCode"] as XmlAttribute;
+                XmlAttribute responseStatusCode = statusInfo.Attributes["statusCode"];
                 statusCode = int.Parse(responseStatusCode.Value);
-                XmlAttribute responseStatusMessage = statusInfo.Attributes["statusMessage"] as XmlAttribute;
+                XmlAttribute responseStatusMessage = statusInfo.Attributes["statusMessage"];
                 statusMsg = responseStatusMessage.Value;
 
                 return temp;
